@@ -1,0 +1,9 @@
+using Administration.Data.Models.Structure;
+
+namespace Administration.Data.Contracts
+{
+    public interface IUserStatusDataService
+    {
+        Task<List<UserStatus>> GetAllUserStatuses();
+    }
+}
