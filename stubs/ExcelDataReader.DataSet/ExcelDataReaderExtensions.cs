@@ -15,7 +15,8 @@ namespace ExcelDataReader
 
     public static class ExcelDataReaderExtensions
     {
-        // One DataTable a sheet; with UseHeaderRow the first row names the columns. An empty cell is DBNull.
+        // One DataTable a sheet; with UseHeaderRow the first row names the columns. An empty cell, or one
+        // holding an empty text, is DBNull.
         public static DataSet AsDataSet(this IExcelDataReader reader, ExcelDataSetConfiguration configuration)
         {
             var dataSet = new DataSet();
@@ -40,7 +41,7 @@ namespace ExcelDataReader
                 }
                 while (reader.Read())
                 {
-                    table.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) ?? DBNull.Value).ToArray());
+                    table.Rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is null or "" ? DBNull.Value : reader.GetValue(i)).ToArray());
                 }
             } while (reader.NextResult());
             return dataSet;
