@@ -112,10 +112,10 @@ namespace Administration.Data.Services
 
                             property.SetValue(instance, translatedProperty);
                         }
-                        var columnNamex = property.Name;
-                        if (dataRow.Table.Columns.Contains(columnNamex))
+                        var propertyColumnName = property.Name;
+                        if (dataRow.Table.Columns.Contains(propertyColumnName))
                         {
-                            var value = dataRow[columnNamex];
+                            var value = dataRow[propertyColumnName];
 
                             if (value != null && value != DBNull.Value)
                             {
@@ -180,8 +180,8 @@ namespace Administration.Data.Services
                 {
                     var importedObject = await ImportObject(importObject, tenantId, authToken);
 
-                    var users = await _tenantDataService.GetTenantLanguages(Guid.Parse(tenantId));
-                    LocalizationModel? languageSet = users.Where(x => x.Default == true).FirstOrDefault();
+                    var languages = await _tenantDataService.GetTenantLanguages(Guid.Parse(tenantId));
+                    LocalizationModel? defaultLanguage = languages.Where(x => x.Default == true).FirstOrDefault();
 
                     // **Check the type of importedObject and generate appropriate messages**
                     if (importedObject is User user)
@@ -191,7 +191,7 @@ namespace Administration.Data.Services
                             var successMessage = new ImportReturnMessage
                             {
                                 MessageType = "Success",
-                                Message = $"{user.FirstName[languageSet.Name]} {user.LastName[languageSet.Name]} " + " successfully imported"
+                                Message = $"{user.FirstName[defaultLanguage.Name]} {user.LastName[defaultLanguage.Name]} " + " successfully imported"
                             };
                             importResult.ImportedObjects.Add(importedObject);
                             importResult.Messages.Add(successMessage);
@@ -201,7 +201,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = $"Failed to create {user.FirstName[languageSet.Name]} {user.LastName[languageSet.Name]}"
+                                Message = $"Failed to create {user.FirstName[defaultLanguage.Name]} {user.LastName[defaultLanguage.Name]}"
                             };
                             importResult.Messages.Add(failureMessage);
                         }
@@ -213,7 +213,7 @@ namespace Administration.Data.Services
                             var successMessage = new ImportReturnMessage
                             {
                                 MessageType = "Success",
-                                Message = $"{group.Name[languageSet.Name]} successfully imported"
+                                Message = $"{group.Name[defaultLanguage.Name]} successfully imported"
                             };
                             importResult.ImportedObjects.Add(importedObject);
                             importResult.Messages.Add(successMessage);
@@ -223,7 +223,7 @@ namespace Administration.Data.Services
                             var failureMessage = new ImportReturnMessage
                             {
                                 MessageType = "Error",
-                                Message = $"Failed to create {group.Name[languageSet.Name]}"
+                                Message = $"Failed to create {group.Name[defaultLanguage.Name]}"
                             };
                             importResult.Messages.Add(failureMessage);
                         }
