@@ -183,7 +183,7 @@ namespace Administration.Data.Services
                     var languages = await _tenantDataService.GetTenantLanguages(Guid.Parse(tenantId));
                     LocalizationModel? defaultLanguage = languages.Where(x => x.Default == true).FirstOrDefault();
 
-                    // **Check the type of importedObject and generate appropriate messages**
+                    // Check the type of importedObject and generate appropriate messages
                     if (importedObject is User user)
                     {
                         if (user != null)
@@ -310,7 +310,7 @@ namespace Administration.Data.Services
 
                 // Write data
                 int row = 2;
-                foreach (var record in records) // Use the correct collection
+                foreach (var record in records)
                 {
                     column = 1;
                     foreach (var property in properties)
@@ -318,7 +318,7 @@ namespace Administration.Data.Services
                         if (property.GetCustomAttribute<ExcelIgnoreAttribute>() != null && property.Name != "GroupRoleDictionary")
                             continue;
 
-                        var value = property.GetValue(record); // Use generic instance
+                        var value = property.GetValue(record);
 
                         if (property.PropertyType == typeof(TranslatedProperty))
                         {
@@ -336,11 +336,11 @@ namespace Administration.Data.Services
                             var groupRoleDictionary = value as Dictionary<string, string>;
                             if (groupRoleDictionary != null)
                             {
-                                foreach (var item in groupRoleDictionary.Select((value, index) => new { value, index }))
+                                foreach (var item in groupRoleDictionary)
                                 {
-                                    worksheet.Cell(row, column).Value = item.value.Key; // Group Reference
+                                    worksheet.Cell(row, column).Value = item.Key; // Group Reference
                                     column++;
-                                    worksheet.Cell(row, column).Value = item.value.Value; // Group Role
+                                    worksheet.Cell(row, column).Value = item.Value; // Group Role
                                     column++;
                                 }
                             }
@@ -398,7 +398,7 @@ namespace Administration.Data.Services
                     {
                         if (property.Name == "GroupReference" || property.Name == "GroupRole")
                         {
-                            worksheet.Cell(1, column).Value = $"{property.Name}{1.ToString()}";
+                            worksheet.Cell(1, column).Value = $"{property.Name}1";
                             column++;
                         }
                         else
